@@ -202,7 +202,7 @@ public static class FirewallManager
     static bool RuleMatches(dynamic rule, FirewallRuleDefinition expected, string executablePath)
     {
         string remote = rule.RemoteAddresses as string ?? "";
-        var addresses = remote.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var addresses = remote.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(a => a.Trim());
         return rule.Enabled &&
             ((int)rule.Direction) == DirectionInbound &&
             ((int)rule.Action) == ActionAllow &&

@@ -1,0 +1,3 @@
+namespace PresenterWin;
+
+public sealed record FirewallCheck(FirewallState State, string? Detail = null);

@@ -1,0 +1,3 @@
+namespace PresenterWin;
+
+public enum FirewallState { Ready, RulesMissing, PublicNetwork, ManagedNetwork, Unavailable }
