@@ -45,6 +45,7 @@ internal sealed class EulaForm : Form
         Controls.Add(text);
         Controls.Add(accept);
         Controls.Add(decline);
+        ActiveControl = accept; // 文面を全選択にしない
         AcceptButton = accept;
         CancelButton = decline;
     }

@@ -301,6 +301,12 @@ internal sealed class MainForm : Form
         Application.Exit();
     }
 
+    protected override void OnVisibleChanged(EventArgs e)
+    {
+        base.OnVisibleChanged(e);
+        if (Visible) LayoutAll(); // 隠れている間は行が見えない扱いで積めないので、出たときに積み直す
+    }
+
     protected override void OnFormClosing(FormClosingEventArgs e)
     {
         if (!_quitting && e.CloseReason == CloseReason.UserClosing)

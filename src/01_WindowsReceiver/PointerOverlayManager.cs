@@ -195,6 +195,7 @@ public static class PointerOverlayManager
     /// <param name="m">受信したポインター系メッセージ（JSON と同形の値オブジェクト）</param>
     public static void Handle(PointerMsg m)
     {
+        if (m.T == "cursor") { SetCursor(m.Style ?? "none", m.Name, m.Size, m.Img, m.Hx, m.Hy); return; }
         if (!Enabled) return; // オーバーレイ OFF（設定で無効化中）は表示しない
         SynchronizationContext? ui = Ui;
         if (ui is null) return;

@@ -36,7 +36,7 @@ public static class PlistLite
         int or long => new XElement("integer", Convert.ToString(v, CultureInfo.InvariantCulture)),
         bool b => new XElement(b ? "true" : "false"),
         IReadOnlyDictionary<string, object> d => DictElement(d),
-        _ => throw new ArgumentException("plist にできない型: " + v.GetType())
+        _ => throw new ArgumentException(v.GetType().Name)
     };
 
     /// <summary>plist を読む。壊れていれば null。</summary>
