@@ -9,8 +9,7 @@ public class BleLinkTests
     // 127.0.0.1 の TCP 相手が iPhone を演じ、BleLink がそこへ「BLE 接続」したら行を交わす。
     private static void WithPhone(AppSettings settings, Action<BleLink, SlideServer, StreamReader, StreamWriter> talk)
     {
-        var dir = Path.Combine(Path.GetTempPath(), "preguru-ble-" + Guid.NewGuid().ToString("N"));
-        Environment.SetEnvironmentVariable("PREGURU_SETTINGS_DIR", dir);
+        Environment.SetEnvironmentVariable("PREGURU_SETTINGS_DIR", Path.Combine(Path.GetTempPath(), "preguru-" + Guid.NewGuid().ToString("N")));
         var phone = new TcpListener(IPAddress.Loopback, 0);
         phone.Start();
         Environment.SetEnvironmentVariable("PREGURU_BLE_PEER", "127.0.0.1:" + ((IPEndPoint)phone.LocalEndpoint).Port);
@@ -31,7 +30,6 @@ public class BleLinkTests
             link.Stop();
             phone.Stop();
             Environment.SetEnvironmentVariable("PREGURU_BLE_PEER", null);
-            try { Directory.Delete(dir, true); } catch { }
         }
     }
 
