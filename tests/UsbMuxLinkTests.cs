@@ -54,21 +54,29 @@ public class UsbMuxLinkTests
         {
             mux = StartMux();
             link.Start();
-            var accept = app.AcceptTcpClientAsync();
-            Assert.True(accept.Wait(15000), "トンネルが来ない");
-            using var c = accept.Result;
-            c.ReceiveTimeout = 10000;
-            var r = new StreamReader(c.GetStream());
-            var w = new StreamWriter(c.GetStream()) { AutoFlush = true, NewLine = "\n" };
-            w.WriteLine("hello");
-            Assert.Equal("welcome " + server.ServiceName, r.ReadLine());
-            Assert.Equal("platform win", r.ReadLine());
-            Assert.StartsWith("caps ", r.ReadLine());
-            Assert.StartsWith("inp {", r.ReadLine());
-            Assert.StartsWith("ptr {", r.ReadLine());
-            Assert.True(WaitFor(() => link.State == UsbMuxLink.LinkState.Connected, 5000), "State " + link.State);
-            w.WriteLine("next");
-            Assert.True(WaitFor(() => server.LastCommand == Loc.T("→ 次"), 5000), "LastCommand " + server.LastCommand);
+            TcpClient? c = null; StreamWriter? w = null;
+            // 同じ機械で別に走るリンクのトンネルが先に来ることがある → 自分のリンクが Connected になるまで受け直す
+            for (int i = 0; i < 3 && link.State != UsbMuxLink.LinkState.Connected; i++)
+            {
+                c?.Close();
+                var accept = app.AcceptTcpClientAsync();
+                Assert.True(accept.Wait(15000), "トンネルが来ない");
+                c = accept.Result;
+                c.ReceiveTimeout = 10000;
+                var r = new StreamReader(c.GetStream());
+                w = new StreamWriter(c.GetStream()) { AutoFlush = true, NewLine = "\n" };
+                w.WriteLine("hello");
+                Assert.Equal("welcome " + server.ServiceName, r.ReadLine());
+                Assert.Equal("platform win", r.ReadLine());
+                Assert.StartsWith("caps ", r.ReadLine());
+                Assert.StartsWith("inp {", r.ReadLine());
+                Assert.StartsWith("ptr {", r.ReadLine());
+                WaitFor(() => link.State == UsbMuxLink.LinkState.Connected, 3000);
+            }
+            Assert.Equal(UsbMuxLink.LinkState.Connected, link.State);
+            w!.WriteLine("next");
+            Assert.True(WaitFor(() => server.LastCommand == Loc.T("→ 次"), 5000));
+            c!.Close();
         }
         finally { link.Stop(); app.Stop(); StopMux(mux); }
     }
