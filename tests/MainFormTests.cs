@@ -7,20 +7,13 @@ namespace PresenterWin.Tests;
 
 public class MainFormTests
 {
-    private static string FreshSettingsDir()
-    {
-        string dir = Path.Combine(Path.GetTempPath(), "preguru-" + Guid.NewGuid().ToString("N"));
-        Environment.SetEnvironmentVariable("PREGURU_SETTINGS_DIR", dir);
-        return dir;
-    }
-
     private static IEnumerable<Control> All(Control root)
         => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
     [Fact]
     public void StartBuildsTheWindowStartsTheLinksAndAppliesToggles()
     {
-        string dir = FreshSettingsDir();
+        string dir = PointerOverlayTests.FreshSettingsDir();
         var form = new MainForm();
         try
         {
@@ -58,7 +51,7 @@ public class MainFormTests
     [Fact]
     public void LicenceGatePassesOnlyTheCurrentVersionOnceAcceptIsSaved()
     {
-        FreshSettingsDir();
+        PointerOverlayTests.FreshSettingsDir();
         var settings = AppSettings.Load();
         Assert.False(Eula.IsAccepted(settings));
         settings.EulaAcceptedVersion = "0.9";

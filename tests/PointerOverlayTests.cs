@@ -5,7 +5,7 @@ namespace PresenterWin.Tests;
 
 public class PointerOverlayTests
 {
-    private static string FreshSettingsDir()
+    internal static string FreshSettingsDir()
     {
         string dir = Path.Combine(Path.GetTempPath(), "preguru-" + Guid.NewGuid().ToString("N"));
         Environment.SetEnvironmentVariable("PREGURU_SETTINGS_DIR", dir);
