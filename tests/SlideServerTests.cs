@@ -98,6 +98,9 @@ public class SlideServerTests
             var to = new IPEndPoint(IPAddress.Loopback, 5353);
             var other = Query(9, "_other._tcp.local");
             u.Send(other, other.Length, to);
+            // 圧縮ポインタが自分の名前へ戻る問い合わせ：捨てて、次の問い合わせに答え続ける
+            var loop = new byte[] { 0, 5, 0, 0, 0, 1, 0, 0, 0, 0, 0, 0, 1, (byte)'a', 0xC0, 12, 0, 12, 0, 1 };
+            u.Send(loop, loop.Length, to);
             var q = Query(7, "_PreGuru._tcp.local");
             u.Send(q, q.Length, to);
             IPEndPoint? from = null;

@@ -125,17 +125,17 @@ public sealed class MdnsResponder
     private static string ReadName(byte[] b, ref int pos)
     {
         var labels = new List<string>();
-        int p = pos;
+        int p = pos, start = pos;
         bool jumped = false;
         while (b[p] != 0)
         {
             if ((b[p] & 0xC0) == 0xC0)
             {
                 int target = (b[p] & 0x3F) << 8 | b[p + 1];
-                if (target >= p) throw new FormatException();
+                if (target >= start) throw new FormatException(); // 今の名前より手前だけ：輪にならない
                 if (!jumped) pos = p + 2;
                 jumped = true;
-                p = target;
+                p = start = target;
                 continue;
             }
             labels.Add(Encoding.UTF8.GetString(b, p + 1, b[p]));

@@ -170,7 +170,7 @@ public static class FirewallManager
             using var process = Process.Start(startInfo);
             if (process is null) return false;
             process.WaitForExit();
-            return process.ExitCode == 0;
+            return true; // 該当する規則が 1 つも無くても netsh は 0 以外で終わる。消し残しは COM の側で消す
         }
         catch
         {
