@@ -1,6 +1,6 @@
 namespace PresenterWin;
 
-/// <summary>スキャナ/BLE公開まわりの診断ログ（Diag.md）。動作報告の１分操作で、この欄も一緒に渡してもらう。</summary>
+/// <summary>スキャナ/BLE公開まわりの診断ログ（ble.log）。動作報告の１分操作で、この欄も一緒に渡してもらう。</summary>
 internal static class BleLog
 {
     private static readonly object Gate = new();

@@ -49,23 +49,23 @@ public sealed class PresentationClock
             var root = doc.RootElement;
             lock (_lock)
             {
-                _lr = Ev("lr", root);
-                _lt = Ev("lt", root);
-                _el = Ev("el", root);
-                _lrun = Ew("lrun", false, root);
-                _lover = Ev("lover", root);
-                _level = (int)Ev("lvl", root);
-                _lact = Ew("lact", false, root);
-                _showRem = Ew("showRem", true, root);
-                _ot = Ew("ot", true, root);
-                _wr = Ev("wr", root);
-                _wt = Ev("wt", root);
-                _wrun = Ew("wrun", false, root);
-                _font = Ex("font", "gothic", root);
-                _eColor = Ex("eColor", "white", root);
-                _rColor = Ex("rColor", "white", root);
-                _wColor = Ex("wColor", "orange", root);
-                _blink = Ew("blink", false, root);
+                _lr = GetNumber("lr", root);
+                _lt = GetNumber("lt", root);
+                _el = GetNumber("el", root);
+                _lrun = GetBool("lrun", false, root);
+                _lover = GetNumber("lover", root);
+                _level = (int)GetNumber("lvl", root);
+                _lact = GetBool("lact", false, root);
+                _showRem = GetBool("showRem", true, root);
+                _ot = GetBool("ot", true, root);
+                _wr = GetNumber("wr", root);
+                _wt = GetNumber("wt", root);
+                _wrun = GetBool("wrun", false, root);
+                _font = GetString("font", "gothic", root);
+                _eColor = GetString("eColor", "white", root);
+                _rColor = GetString("rColor", "white", root);
+                _wColor = GetString("wColor", "orange", root);
+                _blink = GetBool("blink", false, root);
                 _rxAt = DateTime.UtcNow;
                 _hasData = true;
             }
@@ -109,19 +109,19 @@ public sealed class PresentationClock
         (int)((v >> 16) & 0xFF), (int)((v >> 8) & 0xFF), (int)(v & 0xFF));
 
     // JSON から数値／真偽／文字列を取り出す（無い・型違いは既定値）
-    private static double Ev(string k, JsonElement root)
+    private static double GetNumber(string k, JsonElement root)
     {
         if (!root.TryGetProperty(k, out var v) || v.ValueKind != JsonValueKind.Number) return 0.0;
         return v.GetDouble();
     }
-    private static bool Ew(string k, bool dflt, JsonElement root)
+    private static bool GetBool(string k, bool dflt, JsonElement root)
     {
         if (!root.TryGetProperty(k, out var v)) return dflt;
         if (v.ValueKind == JsonValueKind.True) return true;
         if (v.ValueKind == JsonValueKind.False) return false;
         return dflt;
     }
-    private static string Ex(string k, string dflt, JsonElement root)
+    private static string GetString(string k, string dflt, JsonElement root)
     {
         if (!root.TryGetProperty(k, out var v) || v.ValueKind != JsonValueKind.String) return dflt;
         return v.GetString() ?? dflt;

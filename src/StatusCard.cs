@@ -90,8 +90,8 @@ internal sealed class StatusCard : Control
             {
                 SizeF s = g.MeasureString(_value, f);
                 float dot = Ui.Sf(7), gap = Ui.Sf(5), rowTop = Ui.Sf(58);
-                float blockWidth = Math.Max(Ui.Sf(20), Width - Ui.Sf(16) - dot - gap);
-                float w = Math.Min(s.Width, blockWidth);
+                float maxTextWidth = Math.Max(Ui.Sf(20), Width - Ui.Sf(16) - dot - gap);
+                float w = Math.Min(s.Width, maxTextWidth);
                 float blockW = dot + gap + w;
                 float blockLeft = cx - blockW / 2;
                 using (var b = new SolidBrush(accent))

@@ -37,16 +37,16 @@ internal sealed class NoteRow : Panel
         _arranging = true;
         try
         {
-            int markX = Ui.S(44), textX = Ui.S(14), pad = Ui.S(8);
-            int width = Math.Max(Ui.S(40), Width - markX - textX);
+            int textX = Ui.S(44), markX = Ui.S(14), pad = Ui.S(8);
+            int width = Math.Max(Ui.S(40), Width - textX - markX);
             int lineH = Math.Max(1, TextRenderer.MeasureText("あ", _text.Font,
                 new Size(int.MaxValue, int.MaxValue), TextFormatFlags.TextBoxControl).Height);
-            Size one = TextRenderer.MeasureText(_text.Text, _text.Font,
+            Size measured = TextRenderer.MeasureText(_text.Text, _text.Font,
                 new Size(width, int.MaxValue), TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak);
-            int lines = Math.Clamp((int)Math.Round((double)one.Height / lineH), 1, 6);
+            int lines = Math.Clamp((int)Math.Round((double)measured.Height / lineH), 1, 6);
             _text.Size = new Size(width, lineH * lines);
-            _text.Location = new Point(markX, pad);
-            _mark.Location = new Point(textX, pad - Ui.S(1));
+            _text.Location = new Point(textX, pad);
+            _mark.Location = new Point(markX, pad - Ui.S(1));
             int want = _text.Height + pad * 2;
             if (Height != want)
             {
@@ -101,13 +101,13 @@ internal sealed class LinkBanner : Control
 
         float tx = pad + gw + Ui.Sf(12f), tw = Width - tx - pad;
         using var trim = new StringFormat(StringFormatFlags.NoWrap) { Trimming = StringTrimming.EllipsisCharacter };
-        using var f1 = new Font("Yu Gothic UI", 8.5f, FontStyle.Bold);
-        using var f2 = new Font("Yu Gothic UI", 13f, FontStyle.Bold);
-        using var f3 = new Font("Yu Gothic UI", 8.5f);
-        using var b1 = new SolidBrush(Ui.Sub);
-        g.DrawString(_title, f1, b1, new RectangleF(tx, Ui.Sf(7f), tw, Ui.Sf(16f)), trim);
-        using var b2 = new SolidBrush(_on ? Ui.Azure : Ui.Ink);
-        g.DrawString(_main, f2, b2, new RectangleF(tx, Ui.Sf(22f), tw, Ui.Sf(24f)), trim);
-        if (_sub.Length > 0) g.DrawString(_sub, f3, b1, new RectangleF(tx, Ui.Sf(43f), tw, Ui.Sf(14f)), trim);
+        using var titleFont = new Font("Yu Gothic UI", 8.5f, FontStyle.Bold);
+        using var mainFont = new Font("Yu Gothic UI", 13f, FontStyle.Bold);
+        using var subFont = new Font("Yu Gothic UI", 8.5f);
+        using var subBrush = new SolidBrush(Ui.Sub);
+        g.DrawString(_title, titleFont, subBrush, new RectangleF(tx, Ui.Sf(7f), tw, Ui.Sf(16f)), trim);
+        using var mainBrush = new SolidBrush(_on ? Ui.Azure : Ui.Ink);
+        g.DrawString(_main, mainFont, mainBrush, new RectangleF(tx, Ui.Sf(22f), tw, Ui.Sf(24f)), trim);
+        if (_sub.Length > 0) g.DrawString(_sub, subFont, subBrush, new RectangleF(tx, Ui.Sf(43f), tw, Ui.Sf(14f)), trim);
     }
 }
