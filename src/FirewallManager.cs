@@ -9,8 +9,8 @@ public static class FirewallManager
 {
     public static IReadOnlyList<FirewallRuleDefinition> Definitions { get; } =
     [
-        new("PreGuru Receiver - Remote Control", "Allows PreGuru remote control from devices on the local private network.", 6, 53251),
-        new("PreGuru Receiver - Device Discovery", "Allows PreGuru device discovery (mDNS) on the local private network.", 17, 5353)
+        new("PreGuru Receiver - Remote Control", "Allows PreGuru remote control from devices on the local private network.", 6, SlideServer.Port),
+        new("PreGuru Receiver - Device Discovery", "Allows PreGuru device discovery (mDNS) on the local private network.", 17, MdnsResponder.MdnsPort)
     ];
 
     const int ProfileDomain = 0x1;
@@ -123,7 +123,7 @@ public static class FirewallManager
                 object? rule = CreateCom("HNetCfg.FWRule");
                 try
                 {
-                    dynamic r = (dynamic)rule;
+                    dynamic r = rule;
                     r.Name = OwnedRuleName(def, executablePath);
                     r.Description = def.Description;
                     r.ApplicationName = Path.GetFullPath(executablePath);

@@ -12,7 +12,7 @@ namespace PresenterWin;
 public sealed class MdnsResponder
 {
     private const string ServiceType = "_preguru._tcp.local";
-    private const int MdnsPort = 5353;
+    internal const int MdnsPort = 5353;
     private const ushort TypeA = 1, TypePtr = 12, TypeTxt = 16, TypeSrv = 33, ClassIn = 1;
     private const uint Ttl = 120;
     private static readonly IPAddress Group = IPAddress.Parse("224.0.0.251");

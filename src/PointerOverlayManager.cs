@@ -126,7 +126,7 @@ public static class PointerOverlayManager
         }
 
         System.Drawing.PointF? hot =
-            (hx is null && hy is null) ? (System.Drawing.PointF?)null
+            (hx is null && hy is null) ? null
             : new System.Drawing.PointF(
                 (float)Math.Clamp(hx ?? 0.5, 0.0, 1.0),
                 (float)Math.Clamp(hy ?? 0.5, 0.0, 1.0));

@@ -387,7 +387,7 @@ public sealed class UsbMuxLink : IDisposable
         var head = await ReadExactAsync(s, 16, ct);
         if (head == null) return null;
         uint len = BitConverter.ToUInt32(head, 0);
-        if (len <= 16 || len > (uint)(8 * 1024 * 1024)) return null; // 異常な長さ → 線を張り直す
+        if (len <= 16 || len > 8 * 1024 * 1024) return null; // 異常な長さ → 線を張り直す
         var body = await ReadExactAsync(s, (int)len - 16, ct);
         return body == null ? null : PlistLite.Read(body);
     }
