@@ -168,6 +168,7 @@ public sealed class BleLink : IDisposable
 
             var lines = Channel.CreateUnbounded<string>(new UnboundedChannelOptions { SingleReader = true });
             var buf = new StringBuilder();
+            var utf8 = Encoding.UTF8.GetDecoder();   // 通知の境目で割れた文字を次の通知へ持ち越す
             long lastRx = Environment.TickCount64;
             TypedEventHandler<GattCharacteristic, GattValueChangedEventArgs> onValue = (_, e) =>
             {
@@ -176,7 +177,8 @@ public sealed class BleLink : IDisposable
                 Interlocked.Exchange(ref lastRx, Environment.TickCount64);
                 lock (buf)
                 {
-                    buf.Append(Encoding.UTF8.GetString(data));
+                    var chars = new char[Encoding.UTF8.GetMaxCharCount(data.Length)];
+                    buf.Append(chars, 0, utf8.GetChars(data, 0, data.Length, chars, 0));
                     if (buf.Length > MaxLineChars) { buf.Clear(); return; }   // 改行を送らない相手への上限
                     while (true)
                     {

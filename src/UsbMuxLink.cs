@@ -113,7 +113,7 @@ public sealed class UsbMuxLink : IDisposable
                 if (!await SendPlistAsync(s, listen, ct))
                 { try { await Task.Delay(2000, ct); } catch { break; } continue; }
 
-                UpdateIdleState();
+                UpdateIdleState(serviceFound: true);
                 while (!ct.IsCancellationRequested)
                 {
                     var m = await RecvPlistAsync(s, ct);
@@ -210,7 +210,7 @@ public sealed class UsbMuxLink : IDisposable
             }
             try { client?.Close(); } catch { }
             lock (_lock) _dataActive = false;
-            UpdateIdleState();
+            if (!ct.IsCancellationRequested) UpdateIdleState(); // Stop の後は Off のまま
         }
     }
 
@@ -220,12 +220,14 @@ public sealed class UsbMuxLink : IDisposable
         bool authed = false;
         long? lastInpNotice = null;
         var buf = new byte[1024];
+        var chars = new char[Encoding.UTF8.GetMaxCharCount(buf.Length)];
+        var utf8 = Encoding.UTF8.GetDecoder();             // 読みの境目で割れた文字を次の読みへ持ち越す
         var acc = new StringBuilder();
         while (!ct.IsCancellationRequested)
         {
             int n = await stream.ReadAsync(buf, ct);
             if (n <= 0) break;
-            acc.Append(Encoding.UTF8.GetString(buf, 0, n));
+            acc.Append(chars, 0, utf8.GetChars(buf, 0, n, chars, 0));
             if (acc.Length > MaxLineBuffer) return; // 改行の無いまま溜まりすぎた。この線だけ切る
             while (true)
             {
@@ -318,13 +320,14 @@ public sealed class UsbMuxLink : IDisposable
         try { c?.Close(); } catch { }
     }
 
-    /// <summary>トンネルを結んでいないときの状態＝繋がれている機械の有無で決める。</summary>
-    private void UpdateIdleState()
+    /// <summary>トンネルを結んでいないときの状態＝繋がれている機械の有無で決める。
+    /// serviceFound = mux に Listen できた（ServiceMissing を解く）。</summary>
+    private void UpdateIdleState(bool serviceFound = false)
     {
         bool any, tunneling;
         lock (_lock) { any = _devices.Count > 0; tunneling = _dataClient != null; }
         if (tunneling) return; // トンネルがあるあいだは今の状態のまま
-        if (State == LinkState.ServiceMissing) return; // サービスが見当たらない ≠ ケーブルが挿されていない
+        if (!serviceFound && State == LinkState.ServiceMissing) return; // サービスが見当たらない ≠ ケーブルが挿されていない
         State = any ? LinkState.AppNotReady : LinkState.NoCable;
     }
 

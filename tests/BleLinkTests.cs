@@ -47,6 +47,7 @@ public class BleLinkTests
             w.WriteLine("next");
             Assert.True(SpinWait.SpinUntil(() => server.LastCommand != "", 5000));
             Assert.Equal(BleLink.LinkState.Connected, link.State);
+            UsbMuxLinkTests.TypesACharacterSplitAcrossReads(w.BaseStream);
 
             // iPhone が切ると、無通信の上限（12 秒）を待たずに探索へ戻る。
             w.Dispose();

@@ -36,6 +36,21 @@ public class UsbMuxLinkTests
         return true;
     }
 
+    // 読みの境目で割れた文字（é = C3 A9）も 1 文字として打たれる（BLE の通知でも同じ）
+    internal static void TypesACharacterSplitAcrossReads(Stream phone)
+    {
+        var log = Path.GetTempFileName();
+        Environment.SetEnvironmentVariable("USER32_LOG", log);
+        RemoteInputManager.Settings = new AppSettings();
+        var line = Encoding.UTF8.GetBytes("key {\"t\":\"text\",\"s\":\"é\"}\n");
+        int cut = Array.IndexOf(line, (byte)0xC3) + 1;
+        phone.Write(line, 0, cut);
+        Thread.Sleep(300);
+        phone.Write(line, cut, line.Length - cut);
+        try { Assert.True(WaitFor(() => File.ReadAllText(log).Contains("unicode=0xE9"), 5000)); }
+        finally { Environment.SetEnvironmentVariable("USER32_LOG", null); }
+    }
+
     private static SlideServer NewServer()
     {
         Environment.SetEnvironmentVariable("PREGURU_SETTINGS_DIR", Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
@@ -76,7 +91,12 @@ public class UsbMuxLinkTests
             Assert.Equal(UsbMuxLink.LinkState.Connected, link.State);
             w!.WriteLine("next");
             Assert.True(WaitFor(() => server.LastCommand == Loc.T("→ 次"), 5000));
-            c!.Close();
+            TypesACharacterSplitAcrossReads(c!.GetStream());
+
+            // トンネルを張ったままでも、Stop の後は Off のまま
+            link.Stop();
+            Assert.False(WaitFor(() => link.State != UsbMuxLink.LinkState.Off, 1000));
+            c.Close();
         }
         finally { link.Stop(); app.Stop(); StopMux(mux); }
     }
@@ -85,6 +105,7 @@ public class UsbMuxLinkTests
     public void MissingServiceThenRefusedConnect()
     {
         Process? mux = null;
+        TcpListener? app = null;
         var link = new UsbMuxLink(NewServer());
         try
         {
@@ -93,8 +114,17 @@ public class UsbMuxLinkTests
             // mux が現れても 53252 で誰も待っていない → Connect は拒まれ AppNotReady
             mux = StartMux();
             Assert.True(WaitFor(() => link.State == UsbMuxLink.LinkState.AppNotReady, 15000));
+
+            // mux が止まって戻る。アプリはトンネルを受けてすぐ閉じる → サービスなしのままにしない
+            StopMux(mux);
+            Assert.True(WaitFor(() => link.State == UsbMuxLink.LinkState.ServiceMissing, 10000));
+            app = new TcpListener(IPAddress.Loopback, UsbMuxLink.IPhonePort);
+            app.Start();
+            _ = Task.Run(() => { try { while (true) app.AcceptTcpClient().Close(); } catch { } });
+            mux = StartMux();
+            Assert.True(WaitFor(() => link.State == UsbMuxLink.LinkState.AppNotReady, 15000));
         }
-        finally { link.Stop(); StopMux(mux); }
+        finally { link.Stop(); app?.Stop(); StopMux(mux); }
     }
 
     [Fact]
