@@ -26,9 +26,13 @@ public sealed class MdnsResponder
     public void Start()
     {
         var u = new UdpClient(AddressFamily.InterNetwork);
-        u.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true); // 他の mDNS と共有
-        u.Client.Bind(new IPEndPoint(IPAddress.Any, MdnsPort));
-        u.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 255); // RFC 6762 11 章
+        try
+        {
+            u.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true); // 他の mDNS と共有
+            u.Client.Bind(new IPEndPoint(IPAddress.Any, MdnsPort));
+            u.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 255); // RFC 6762 11 章
+        }
+        catch { u.Close(); throw; }
         // 各インターフェースでグループに入る（入れないものは飛ばす）
         foreach (var a in LocalIPv4())
         {

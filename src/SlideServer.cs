@@ -53,7 +53,8 @@ public sealed class SlideServer
             _listener = l = new TcpListener(IPAddress.Any, Port);
             _mdns = m = new MdnsResponder(ServiceName, Port);
         }
-        l.Start();
+        try { l.Start(); }
+        catch (SocketException) { lock (_lock) { _listener = null; _mdns = null; } throw; } // 次の Start で結び直せるように
         try { m.Start(); } catch (SocketException) { /* 5353 が使えない。直接つなぐ分は受ける */ }
         _ = Task.Run(() => AcceptLoopAsync(l));
     }

@@ -33,6 +33,12 @@ public class SlideServerTests
         var log = Path.GetTempFileName();
         Environment.SetEnvironmentVariable("USER32_LOG", log);
         var server = StartServer();
+        server.Stop();
+        var busy = new TcpListener(IPAddress.Any, SlideServer.Port);
+        busy.Start();
+        Assert.Throws<SocketException>(() => server.Start()); // 53251 がふさがっている
+        busy.Stop();
+        server.Start(); // 空いた後の Start では待ち受ける
         try
         {
             var (c, r, w) = Connect();
