@@ -44,6 +44,7 @@ internal sealed class ChoiceRow : Panel
         {
             Controls.Remove(rb);
             rb.Dispose();
+            rb.Font.Dispose(); // each button was given its own font
         }
         _buttons.Clear();
         SelectedIndex = Math.Clamp(selected, 0, Math.Max(0, names.Count - 1));

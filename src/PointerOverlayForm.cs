@@ -141,7 +141,11 @@ public sealed class PointerOverlayForm : Form
 
     protected override void Dispose(bool disposing)
     {
-        if (disposing) _follow.Dispose();
+        if (disposing)
+        {
+            _follow.Dispose();
+            foreach (Image i in _stamps.Values) i.Dispose();
+        }
         base.Dispose(disposing);
     }
 }
